@@ -8,6 +8,8 @@ using MelonLoader;
 using SharedModConfig;
 using Object = UnityEngine.Object;
 
+[assembly: MelonInfo(typeof(EnemyScalingMod.EnemyScalingMod), "Enemy Scaling Mod", "1.0.0", "Enemy Scaling Mod developers")]
+
 namespace EnemyScalingMod
 {
     /// <summary>
