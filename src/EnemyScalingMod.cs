@@ -378,8 +378,8 @@ namespace EnemyScalingMod
                                 // XP bonus based on speed (faster enemies = more XP)  
                                 float speedRatio = movementSpeed / 3f; // Normalize to 3 speed = 1.0x
                                 // A speed of 3 or less gives nothing, and 6 or more gives the full
-                                // +20%. For example, 4.5 gives (1.5 − 1) / 3 × 0.2 ≈ +3.3%.
-                                float speedXPBonus = Mathf.Clamp01((speedRatio - 1f) / 3f) * 0.2f; // Up to 20% bonus for 6+ speed
+                                // +20%. For example, 4.5 gives (1.5 − 1) × 0.2 = +10%.
+                                float speedXPBonus = Mathf.Clamp01(speedRatio - 1f) * 0.2f; // Up to 20% bonus for 6+ speed
                                 
                                 statXPBonus += healthXPBonus + speedXPBonus;
                                 
@@ -406,7 +406,7 @@ namespace EnemyScalingMod
                             }
                             
                             // The bonuses are added, not multiplied. For example, +15% health,
-                            // +3.3% speed and +50% time give 1.683, applied on top of whatever XP
+                            // +10% speed and +50% time give 1.75, applied on top of whatever XP
                             // multiplier the stat already has.
                             float totalXPMultiplier = 1f + statXPBonus;
                             

@@ -100,7 +100,7 @@ public class EnemyScalingModTests
     public void Enemy_that_drops_XP_gets_a_multiplier_from_its_stats_and_the_time()
     {
         ModConfig.Config.EnemyScaling = new EnemyScalingSettings { ScaleXPWithStats = true };
-        Assert.Equal(1.15f, Stat(SpawnEnemy(UnitDroppingXP(50, 300, 3)), 7), 3);
+        Assert.Equal(1.5f, Stat(SpawnEnemy(UnitDroppingXP(50, 500, 6)), 7), 3);
 
         ModConfig.Config.EnemyScaling = new EnemyScalingSettings { ScaleWithTime = true, TimeScalingFactor = 0f };
         SetTime(720);
