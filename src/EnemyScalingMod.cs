@@ -569,7 +569,7 @@ namespace EnemyScalingMod
                         
                         if (ModConfig.Config.EnemyScaling.ShowDebugMessages)
                         {
-                            MelonLogger.Msg($"[EnemyScaling] Applied scaling to {((FEntity)enemyEntity).name}");
+                            MelonLogger.Msg($"[EnemyScaling] Applied scaling to {enemyEntity.name}");
                         }
                     }
                 }
