@@ -85,7 +85,6 @@ namespace EnemyScalingMod
         {
             try
             {
-                // Direct modification approach
                 if (!entityManager.HasBuffer<StatValueECS>(entity))
                 {
                     MelonLogger.Error("Entity does not have StatValueECS buffer");
